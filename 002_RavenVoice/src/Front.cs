@@ -13,7 +13,6 @@ namespace RavenVoice
     /// </summary>
     internal static class Front
     {
-        const string Accent = "\u0301";
         const string Vowels = "аеєиіїоуюя";
         const string Consonants = "бвгґджзйклмнпрстфхцчшщ";
 
@@ -74,11 +73,11 @@ namespace RavenVoice
             return Regex.Replace(text, "[\\p{L}'\u0301]+", m =>
             {
                 string w = m.Value;
-                if (w.Contains(Accent)) return w;
+                if (w.IndexOf('\u0301') >= 0) return w;
                 string key = w.ToLowerInvariant(), s;
                 if (!Dict.TryGetValue(key, out s))
                 {
-                    if (key.Count(c => Vowels.IndexOf(c) >= 0) >= 2) Log(key);
+                    if (key.Count(IsVowel) >= 2) Log(key);
                     return w;
                 }
                 var o = new StringBuilder();
