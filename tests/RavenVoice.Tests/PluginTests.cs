@@ -211,19 +211,11 @@ namespace RavenVoice.Tests
         [Fact]
         public void TheGamesStandInPlaysThePluginFolder()
         {
-            var psi = new ProcessStartInfo(Path.Combine(Voice.Dir, "RavenWatch.exe"), "\"" + Host.Plugins + "\"")
+            using (var game = new Voice("\"" + Host.Plugins + "\"", "RavenWatch.exe"))
             {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-                StandardOutputEncoding = new UTF8Encoding(false)
-            };
-            using (var p = Process.Start(psi))
-            {
-                var input = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false));
-                input.Write("h\t0\tПривіт, мандрівнику!\nm\t5\tВорон бачить тебе.\n");
-                input.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(60000));
-                Assert.Equal(0, p.ExitCode);
+                game.Send("h\t0\tПривіт, мандрівнику!\nm\t5\tВорон бачить тебе.");
+                Assert.Equal(0, game.End());
+                string output = game.P.StandardOutput.ReadToEnd();
                 Assert.Contains("VOICES 58\n", output);
                 Assert.Matches("READY \\d+ ms \\(lean 2t\\)\n", output);
                 Assert.Matches("RESULT 1 \\d+ 24000\nRESULT 2 \\d+ 24000\n", output);

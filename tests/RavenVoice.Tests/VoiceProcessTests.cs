@@ -8,16 +8,17 @@ using Xunit;
 
 namespace RavenVoice.Tests
 {
-    /// <summary>RavenVoice.exe run as the plugin runs it: a process fed on its standard input.</summary>
+    /// <summary>RavenVoice.exe (or another built program) run as the plugin runs it: a process fed
+    /// on its standard input.</summary>
     sealed class Voice : IDisposable
     {
         internal static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         internal readonly Process P;
         readonly StreamWriter _in;
 
-        internal Voice(string args = "")
+        internal Voice(string args = "", string exe = "RavenVoice.exe")
         {
-            P = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "RavenVoice.exe"), args)
+            P = Process.Start(new ProcessStartInfo(Path.Combine(Dir, exe), args)
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
                 StandardOutputEncoding = new UTF8Encoding(false)
