@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using BepInEx;
 using HuginWhispers;
@@ -16,6 +17,7 @@ namespace RavenWatch
         // RavenWatch.exe <plugins folder>; then lines "<kind> TAB <voice> TAB <text>" or "DROP TAB <id>".
         private static int Main(string[] args)
         {
+            Console.InputEncoding = new UTF8Encoding(false);
             string folder = Path.GetFullPath(args[0]);
             Paths.PluginPath = folder;
             Paths.ConfigPath = Path.Combine(Path.GetDirectoryName(folder), "config");
