@@ -35,6 +35,7 @@ namespace RavenWatch
                     }
             var engine = RavenVoiceApi.Engine;
             if (engine == null) { Console.WriteLine("no voice engine connected"); return 1; }
+            Console.WriteLine("LANGUAGE " + engine.Language);
 
             var due = new HashSet<int>();
             RavenVoiceApi.Answered += id => { lock (due) { due.Remove(id); Monitor.PulseAll(due); } };
@@ -60,7 +61,7 @@ namespace RavenWatch
             var until = DateTime.UtcNow.AddSeconds(60);
             lock (due)
                 while (due.Count > 0 && engine.Running && DateTime.UtcNow < until) Monitor.Wait(due, 200);
-            foreach (var p in plugins) Call(p, "OnApplicationQuit");
+            foreach (var p in plugins) { Call(p, "OnApplicationQuit"); Call(p, "OnDestroy"); }
             return 0;
         }
 

@@ -217,6 +217,7 @@ namespace RavenVoice.Tests
                 Assert.Equal(0, game.End());
                 string output = game.P.StandardOutput.ReadToEnd();
                 Assert.Contains("VOICES 58\n", output);
+                Assert.Contains("LANGUAGE Ukrainian\n", output);
                 Assert.Matches("READY \\d+ ms \\(lean 2t\\)\n", output);
                 Assert.Matches("RESULT 1 \\d+ 24000\nRESULT 2 \\d+ 24000\n", output);
             }
