@@ -108,7 +108,8 @@ namespace RavenVoice
                 if (f.StartsWith("PLAN\t"))
                 {
                     // Print the phoneme plan of a text without synthesising it.
-                    stdout.WriteLine("PLAN\t" + Plan(f.Split('\t')));
+                    try { stdout.WriteLine("PLAN\t" + Plan(f.Split('\t'))); }
+                    catch (Exception e) { stdout.WriteLine("PLAN\terr " + e.Message.Replace('\n', ' ')); }
                     continue;
                 }
                 if (f.StartsWith("STRESS\t"))

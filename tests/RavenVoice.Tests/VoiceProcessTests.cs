@@ -149,6 +149,9 @@ namespace RavenVoice.Tests
             {
                 v.Read();
                 Front.LoadVocab(Path.Combine(Voice.Dir, "vocab.txt"));
+                // A bad or missing chunk field is answered, and the worker goes on.
+                Assert.StartsWith("PLAN\terr ", v.Ask("PLAN\tn\tx\tПриві́т."));
+                Assert.StartsWith("PLAN\terr ", v.Ask("PLAN\tn"));
                 var g = v.Ask("PLAN\tn\t1\tПриві́т, во́роне.").Split('\t')[1].TrimEnd(';').Split(';');
                 var f = g.Single().Split('|');
                 var ids = "prɪʋˈit, ʋˈɔrɔnɛ.".Select(c => Front.Tok(c.ToString()).ToString());
