@@ -118,21 +118,21 @@ namespace RavenVoice
                     stdout.WriteLine("STRESS\t" + Front.Stress(Front.Normalize(f.Substring(7))));
                     continue;
                 }
-                var p2 = f.Split('\t');
+                var fields = f.Split('\t');
                 // Lines with an unknown command or fewer than seven fields are dropped without any
                 // reply.
-                if (p2.Length < 7 || p2[0] != "SAY") continue;
-                string item = p2[1];
+                if (fields.Length < 7 || fields[0] != "SAY") continue;
+                string item = fields[1];
                 // A DROP only works if it arrives before its SAY is dequeued; a SAY already being
                 // synthesised runs to the end.
                 lock (dropped) { if (dropped.Remove(item)) continue; }   // superseded turn
                 try
                 {
                     sw.Restart();
-                    int vi = int.Parse(p2[3]);
-                    long chunk = long.Parse(p2[4]);
-                    float[] o = s.Say(p2[6], Prof.Of(p2[2]), Math.Min(s.Voices.Count - 1, Math.Max(0, vi)), chunk);
-                    Synth.WriteWav(p2[5], o);
+                    int vi = int.Parse(fields[3]);
+                    long chunk = long.Parse(fields[4]);
+                    float[] o = s.Say(fields[6], Prof.Of(fields[2]), Math.Min(s.Voices.Count - 1, Math.Max(0, vi)), chunk);
+                    Synth.WriteWav(fields[5], o);
                     // Seconds = samples / 24000; for example 36000 samples are reported as "1.50".
                     stdout.WriteLine("OK\t" + item + "\t" + sw.ElapsedMilliseconds + "\t" + (o.Length / 24000.0).ToString("0.00", CultureInfo.InvariantCulture)
                         + "\t" + s.ModelMs + "/" + s.GateMs);
@@ -234,8 +234,7 @@ namespace RavenVoice
             int outLen = (int)Math.Floor(x.Length * f) + frame;
             double[] ob = new double[outLen], wnd = new double[outLen];
             double[] win = new double[frame];
-            int rr;
-            for (rr = 0; rr < frame; rr++)
+            for (int rr = 0; rr < frame; rr++)
                 win[rr] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * rr / frame);
             int prev = 0; int s = 0; int pos = 0;
             while (pos + frame < outLen)
@@ -321,9 +320,9 @@ namespace RavenVoice
             for (int n = 0; n < y.Length; n++)
             {
                 double xn = y[n];
-                double out_ = c[0] * xn + c[1] * x1 + c[2] * x2 - c[3] * y1 - c[4] * y2;
-                x2 = x1; x1 = xn; y2 = y1; y1 = out_;
-                y[n] = (float)out_;
+                double yn = c[0] * xn + c[1] * x1 + c[2] * x2 - c[3] * y1 - c[4] * y2;
+                x2 = x1; x1 = xn; y2 = y1; y1 = yn;
+                y[n] = (float)yn;
             }
         }
     }

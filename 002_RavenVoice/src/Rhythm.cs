@@ -17,7 +17,7 @@ namespace RavenVoice
         static readonly HashSet<string> Interj = new HashSet<string>(new[]
             { "ну","ей","ох","ой","ах","ага","гм","ех","еге","тю","бач","чуєш","слухай","ото" });
 
-        static readonly HashSet<string> Func = new HashSet<string>(new[]
+        static readonly HashSet<string> FuncWords = new HashSet<string>(new[]
             { "і","й","в","у","на","до","з","із","зі","що","шо","а","бо","ти","я","ж","же",
               "би","б","не","та","як","по","за","від","це","вже","уже","ну","то","чи","де",
               "он","тут","там","ще","його","її","тебе","мені","тобі","мене","так","аж","хоч" });
@@ -53,7 +53,7 @@ namespace RavenVoice
             p.emph = 1; p.excl = 1; p.decl *= Contours.Count > 0 ? 0 : 0.5; p.qRise = 1 + (p.qRise - 1) * TailShort;
         }
 
-        sealed class W
+        sealed class Word
         {
             public int a, b, last, sv, nv;
             public string punct, o;
@@ -193,7 +193,7 @@ namespace RavenVoice
 
             var txtW = Regex.Split(text.Replace("́", "").ToLowerInvariant(), "[\\s\\-]+")
                             .Select(w => Regex.Replace(w, "[^\\p{L}']", "")).Where(w => w.Length > 0).ToList();
-            var info = new List<W>();
+            var info = new List<Word>();
             for (int wi = 0; wi < words.Count; wi++)
             {
                 int a = words[wi][0], b = words[wi][1];
@@ -215,7 +215,7 @@ namespace RavenVoice
                 if (sv < 0)
                     for (int i = a; i <= last; i++)
                         if (ch(i).Length == 1 && Vow.IndexOf(ch(i)[0]) >= 0) { sv = i; break; }
-                info.Add(new W
+                info.Add(new Word
                 {
                     a = a, b = b, last = last, sv = sv, nv = nv,
                     punct = ch(b),
@@ -229,7 +229,7 @@ namespace RavenVoice
                 foreach (var w in info)
                 {
                     if (w.mark) continue;
-                    if (Func.Contains(w.o))
+                    if (FuncWords.Contains(w.o))
                     {
                         for (int i = w.a; i <= w.last; i++) dur[i] = (float)(dur[i] * prof.funcFast);
                     }
@@ -270,14 +270,14 @@ namespace RavenVoice
                 // A single post-stress vowel at a phrase end is left alone so the final
                 // lengthening below is not undercut.
                 if (right == 1 && isEnd) continue;
-                tp[w.sv] = (float)(tp[w.sv] * 1.06);
-                for (int i = w.sv + 1; i <= firstR; i++) tp[i] = (float)(tp[i] * 0.8);
-                dur[firstR] = (float)(dur[firstR] * 0.9);
+                tp[w.sv] = (float)(tp[w.sv] * EarlyLift);
+                for (int i = w.sv + 1; i <= firstR; i++) tp[i] = (float)(tp[i] * PostDip);
+                dur[firstR] = (float)(dur[firstR] * PostShort);
                 if (right >= 2 && !isEnd)
                 {
-                    dur[w.sv] = (float)(dur[w.sv] * 1.25);
+                    dur[w.sv] = (float)(dur[w.sv] * TailHold);
                     for (int i = firstR + 1; i <= w.last; i++)
-                        if (vow(i)) dur[i] = (float)(dur[i] * 0.6);
+                        if (vow(i)) dur[i] = (float)(dur[i] * TailShort);
                 }
             }
 
@@ -300,7 +300,7 @@ namespace RavenVoice
                 if (Interj.Contains(w.o) && w.sv > 0) dur[w.sv] = (float)(dur[w.sv] * (prof.drawl * r.Range(0.85, 1.15)));
 
             // раскатистое «р»: в первом подходящем слове каждой фразы тянем «р» возле ударения
-            var rollW = new HashSet<W>();
+            var rollW = new HashSet<Word>();
             {
                 bool seen = false;
                 foreach (var w in info)
@@ -349,12 +349,12 @@ namespace RavenVoice
                                 if (con != null)
                                 {
                                     double avg = con.st.Average();
-                                    bool quote = wd.punct != "?" && wd.punct != "!";
+                                    bool fall = wd.punct != "?" && wd.punct != "!";
                                     for (int wi = 0; wi < sub.Count; wi++)
                                     {
                                         var w = sub[wi];
                                         if (w.sv < 0) continue;
-                                        if (quote && wi == sub.Count - 1 && !prof.mid) continue;
+                                        if (fall && wi == sub.Count - 1 && !prof.mid) continue;
                                         // Word positions are spread evenly over the contour, e.g.
                                         // 5 words on a 3-point contour sample at 0, 0.5, 1, 1.5,
                                         // 2.
@@ -382,11 +382,11 @@ namespace RavenVoice
                 var wd = info[si];
                 if (".!?…".IndexOf(wd.punct.Length == 1 ? wd.punct[0] : '\0') >= 0 || si == info.Count - 1)
                 {
-                    var quan = info.GetRange(start, si + 1 - start); start = si + 1;
-                    Func<W, bool> shortw = (x) => x.nv == 1 && (x.last - x.a) <= 1;
+                    var sentence = info.GetRange(start, si + 1 - start); start = si + 1;
+                    Func<Word, bool> shortw = (x) => x.nv == 1 && (x.last - x.a) <= 1;
                     // When the final word is a one-syllable word of at most two tokens, the final
                     // lengthening and question rise move to the word before it.
-                    var target = (shortw(wd) && quan.Count > 1) ? quan[quan.Count - 2] : wd;
+                    var target = (shortw(wd) && sentence.Count > 1) ? sentence[sentence.Count - 2] : wd;
                     double fin = prof.mid ? 1 : prof.final;
                     if (fin != 1 && !shortw(target) && target.sv > 0)
                         dur[target.sv] = (float)(dur[target.sv] * (fin * r.Range(PostShort, 1.1)));
@@ -405,7 +405,7 @@ namespace RavenVoice
                     if (!prof.mid && fall && wd.sv > 0 && wd.mark && !rising)
                     {
                         for (int i = wd.a; i <= wd.last; i++)
-                            tp[i] *= (float)(i < wd.sv ? PunchUp : i == wd.sv ? 1.0 : 1 - PunchFall * (i - wd.sv) / Math.Max(1, wd.last - wd.sv));
+                            tp[i] *= (float)(i < wd.sv ? PunchUp : i == wd.sv ? PunchPeak : 1 - PunchFall * (i - wd.sv) / Math.Max(1, wd.last - wd.sv));
                         for (int i = wd.last + 1; i <= Math.Min(n - 1, wd.b + 1); i++) tp[i] = (float)(tp[i] * 0.62);
                     }
                     else if (!prof.mid && fall && wd.sv > 0 && !rising)
@@ -419,18 +419,18 @@ namespace RavenVoice
                         for (int i = target.a; i <= target.last; i++)
                             tp[i] *= (float)(1 + (prof.qRise - 1) * ((double)(i - target.a + 1) / (target.last - target.a + 1)));
                     if (wd.punct == "!")
-                        foreach (var w in quan) for (int i = w.a; i <= w.last; i++) tp[i] *= (float)prof.excl;
+                        foreach (var w in sentence) for (int i = w.a; i <= w.last; i++) tp[i] *= (float)prof.excl;
                     // With swearing enabled, a sentence containing a swear word skips the emphasis
                     // peak, leaving the swear handling below to stand out.
-                    if (noRise && quan.Any(x => Swear.IsMatch(x.o))) continue;
+                    if (noRise && sentence.Any(x => Swear.IsMatch(x.o))) continue;
 
-                    if (prof.emph > 1 && quan.Count > 2)
+                    if (prof.emph > 1 && sentence.Count > 2)
                     {
                         // In falling sentences the last word is excluded from the peak search,
                         // because it already carries the final fall.
-                        int upTo = fall ? quan.Count - 1 : quan.Count;
-                        W peak = quan[0];
-                        for (int i = 1; i < upTo; i++) if (quan[i].nv > peak.nv) peak = quan[i];
+                        int upTo = fall ? sentence.Count - 1 : sentence.Count;
+                        Word peak = sentence[0];
+                        for (int i = 1; i < upTo; i++) if (sentence[i].nv > peak.nv) peak = sentence[i];
                         if (peak.nv >= 2)
                         {
                             for (int i = peak.a; i <= peak.last; i++) tp[i] *= (float)prof.emph;
@@ -449,7 +449,7 @@ namespace RavenVoice
                     // typed as dots.
                     bool finalC = (wd == info[info.Count - 1]) || (".!?".IndexOf(wd.punct.Length == 1 ? wd.punct[0] : '\0') >= 0 && ch(wd.b - 1) != ".");
                     for (int i = wd.a; i <= wd.b; i++)
-                        gain[i] = (float)Math.Max(gain[i], finalC ? (double)PunchGain : MarkGain);
+                        gain[i] = Math.Max(gain[i], finalC ? PunchGain : MarkGain);
                     if (!finalC) for (int i = wd.a; i <= wd.last; i++) tp[i] *= (float)MarkUp;
                 }
 
